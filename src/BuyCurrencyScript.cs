@@ -101,7 +101,7 @@ public class BuyCurrencyScript : MonoBehaviour, IEventListener {
     
     CCurrencyBuyGems info = Gifts.getCURRENCY_BUY_GEMS()[itemId];
     
-    string priceId = string.Empty;
+    string priceId = info.facebook_name;
     if (BuildInfo.ANDROID_VERSION == Versions.ANDROID_VERSION_GOOGLE) {
       priceId = getGoogleName(info);
     } else if (BuildInfo.ANDROID_VERSION == Versions.ANDROID_VERSION_AMAZON) {
