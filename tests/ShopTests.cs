@@ -34,6 +34,14 @@ public abstract class ShopTest {
   protected void Tap(int row) {
     scene.Row(row).button.Tap();
   }
+
+  // Opens the gem tab and buys that row from a store set to paid.
+  protected void BuyPaid(int row) {
+    scene.Open("Gems");
+    Store.paid = true;
+    Tap(row);
+    Frames();
+  }
 }
 
 public class ShopTests : ShopTest {

@@ -66,10 +66,7 @@ public class GooglePlayTests : ShopTest {
   public void PaidPurchaseIsCreditedSentAndConsumed() {
     Load(GOOGLE);
     Frames(3);
-    scene.Open("Gems");
-    Store.paid = true;
-    Tap(2);
-    Frames();
+    BuyPaid(2);
     Assert.Equal(238, Game.Gems);
     Assert.Equal(138, Game.GemsBought);
     Assert.Contains("Purchase Completed!", Printed);
@@ -98,11 +95,8 @@ public class AmazonTests : ShopTest {
   public void PaidPurchaseIsCreditedAndDroppedOnTheServersAnswer() {
     Load(Versions.ANDROID_VERSION_AMAZON);
     Frames(3);
-    scene.Open("Gems");
+    BuyPaid(2);
     Assert.Equal("Buy $1.99", scene.Row(2).button.Text);
-    Store.paid = true;
-    Tap(2);
-    Frames();
     Assert.Equal(238, Game.Gems);
     Assert.Equal("amazon-user-1", Assert.Single(MobilePrefs.Instance.IAPDataAmazon).user);
     Frames();
@@ -139,11 +133,8 @@ public class SamsungTests : ShopTest {
   public void PaidPurchaseIsCreditedAndDroppedOnTheServersAnswer() {
     Load(Versions.ANDROID_VERSION_SAMSUNG);
     Frames(2);
-    scene.Open("Gems");
+    BuyPaid(2);
     Assert.Equal("Buy $1.99", scene.Row(2).button.Text);
-    Store.paid = true;
-    Tap(2);
-    Frames();
     Assert.Equal(238, Game.Gems);
     Assert.Single(MobilePrefs.Instance.IAPDataSamsung);
     Frames();
