@@ -105,21 +105,25 @@ public class MobilePrefs {
 
   public List<IAPInfoGoogle> IAPDataGoogle {
     get { return read<IAPInfoGoogle>("IAPDataGoogle"); }
-    set { PlayerPrefs.SetString("IAPDataGoogle", JsonConvert.SerializeObject(value)); }
+    set { write("IAPDataGoogle", value); }
   }
 
   public List<IAPInfoAmazon> IAPDataAmazon {
     get { return read<IAPInfoAmazon>("IAPDataAmazon"); }
-    set { PlayerPrefs.SetString("IAPDataAmazon", JsonConvert.SerializeObject(value)); }
+    set { write("IAPDataAmazon", value); }
   }
 
   public List<IAPInfoSamsung> IAPDataSamsung {
     get { return read<IAPInfoSamsung>("IAPDataSamsung"); }
-    set { PlayerPrefs.SetString("IAPDataSamsung", JsonConvert.SerializeObject(value)); }
+    set { write("IAPDataSamsung", value); }
   }
 
   private static List<T> read<T>(string key) {
     return JsonConvert.DeserializeObject<List<T>>(PlayerPrefs.GetString(key, "[]"));
+  }
+
+  private static void write(string key, object value) {
+    PlayerPrefs.SetString(key, JsonConvert.SerializeObject(value));
   }
 }
 

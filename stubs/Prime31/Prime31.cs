@@ -29,6 +29,11 @@ namespace Prime31 {
       return prefix + (++lastId);
     }
 
+    // Unpaid unless a test's own call set paid.
+    internal static bool pays(string id) {
+      return paid && catalogue.ContainsKey(id);
+    }
+
     internal static List<string> listed(string[] ids) {
       return ids.Where(catalogue.ContainsKey).ToList();
     }
@@ -79,7 +84,7 @@ namespace Prime31 {
 
     public static void purchaseProduct(string sku) {
       Host.Later(() => {
-        if (!Store.paid || !Store.catalogue.ContainsKey(sku)) {
+        if (!Store.pays(sku)) {
           GoogleIABManager.purchaseFailedEvent?.Invoke("not paid");
           return;
         }
@@ -144,7 +149,7 @@ namespace Prime31 {
 
     public static void initiatePurchaseRequest(string sku) {
       Host.Later(() => {
-        if (!Store.paid || !Store.catalogue.ContainsKey(sku)) {
+        if (!Store.pays(sku)) {
           AmazonIAPManager.purchaseFailedEvent?.Invoke("not paid");
         } else {
           AmazonIAPManager.purchaseSuccessfulEvent?.Invoke(new AmazonReceipt { sku = sku, token = Store.NewId("token.") });
@@ -184,7 +189,7 @@ namespace Prime31 {
 
     public static void purchaseProduct(string itemId) {
       Host.Later(() => {
-        if (!Store.paid || !Store.catalogue.ContainsKey(itemId)) {
+        if (!Store.pays(itemId)) {
           IAPSamsungManager.purchasedItemFailureEvent?.Invoke("not paid");
         } else {
           IAPSamsungManager.purchasedItemSuccessEvent?.Invoke(new IAPSamsungTicket { purchaseId = Store.NewId("TPMTID"), verifyUrl = "", itemId = itemId });
