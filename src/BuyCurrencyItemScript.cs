@@ -22,13 +22,11 @@ public class BuyCurrencyItemScript : MonoBehaviour {
 
 	private int getCoinsByType(int type)
 	{
-		// Reads the table with the _type field, not the type parameter; every caller passes _type,
-		// so the two agree here.
-		CCurrencyBuyCoins ccbcoins = Gifts.getCURRENCY_BUY_COINS()[_type];
+		CCurrencyBuyCoins ccbcoins = Gifts.getCURRENCY_BUY_COINS()[type];
 		CLevel curLvl = GameUtils.GetLevel(GameManager.Instance.Level);
 		// amount is a percentage of the level's base_coins: amount 150 with base_coins 40 gives 60
 		// coins, rounded to 2 places then returned as int.
-		return Utils.PreciseRoundToSpaces((float)(ccbcoins.amount / 100f * curLvl.base_coins), 2);
+		return Utils.PreciseRoundToSpaces(ccbcoins.amount / 100f * curLvl.base_coins, 2);
 	}
 
 	public void Init(bool isGem, int type, string costLabel)
@@ -167,7 +165,7 @@ public class BuyCurrencyItemScript : MonoBehaviour {
 				int coins = getCoinsByType(_type);
 				GameManager.Instance.Coins += coins;
                 // Places the floating "+coins" text at screen centre, far forward on z.
-                EventManager.instance.TriggerEvent(new StatChangedEvent(Sprintf.s("+%s%s", Constants.SIGN_COINS, Utils.FormatNumber(coins)), new Vector3((GUIManager.Instance.virtualWidth / 2.0f), (GUIManager.Instance.virtualHeight / 2.0f), -40000.0f)));
+                EventManager.instance.TriggerEvent(new StatChangedEvent(Sprintf.s("+%s%s", Constants.SIGN_COINS, Utils.FormatNumber(coins)), new Vector3(GUIManager.Instance.virtualWidth / 2.0f, GUIManager.Instance.virtualHeight / 2.0f, -40000.0f)));
 
                 ActionData actionData = new ActionData();
                 actionData.action = Constants.ACTION_BUY_COINS;
