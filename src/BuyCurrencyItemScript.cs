@@ -22,11 +22,11 @@ public class BuyCurrencyItemScript : MonoBehaviour {
 
 	private int getCoinsByType(int type)
 	{
-		CCurrencyBuyCoins ccbcoins = Gifts.getCURRENCY_BUY_COINS()[type];
+		CCurrencyBuyCoins ccbcoin = Gifts.getCURRENCY_BUY_COINS()[type];
 		CLevel curLvl = GameUtils.GetLevel(GameManager.Instance.Level);
 		// amount is a percentage of the level's base_coins: amount 150 with base_coins 40 gives 60
 		// coins, rounded to 2 places then returned as int.
-		return Utils.PreciseRoundToSpaces(ccbcoins.amount / 100f * curLvl.base_coins, 2);
+		return Utils.PreciseRoundToSpaces(ccbcoin.amount / 100f * curLvl.base_coins, 2);
 	}
 
 	public void Init(bool isGem, int type, string costLabel)
@@ -111,15 +111,15 @@ public class BuyCurrencyItemScript : MonoBehaviour {
 		}
 		else
 		{
-            CCurrencyBuyCoins ccbgem = Gifts.getCURRENCY_BUY_COINS()[_type];
+            CCurrencyBuyCoins ccbcoin = Gifts.getCURRENCY_BUY_COINS()[_type];
 
             titleText.Text = Sprintf.s("%s %s", Constants.SIGN_COINS, Utils.FormatNumber(getCoinsByType(_type)));
 			titleFreeText.Text = string.Empty;
 
-            iconSprite.spriteId = iconSprite.GetSpriteIdByName("buy_coins" + ccbgem.index);
-            iconSprite.scale = new Vector3(ccbgem.scale, ccbgem.scale, ccbgem.scale);
+            iconSprite.spriteId = iconSprite.GetSpriteIdByName("buy_coins" + ccbcoin.index);
+            iconSprite.scale = new Vector3(ccbcoin.scale, ccbcoin.scale, ccbcoin.scale);
 
-            button.Text = Sprintf.s(T._("Buy %s %d"), Constants.SIGN_GEMS, ccbgem.cost);
+            button.Text = Sprintf.s(T._("Buy %s %d"), Constants.SIGN_GEMS, ccbcoin.cost);
 		}
 	}
 	

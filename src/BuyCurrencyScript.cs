@@ -176,9 +176,9 @@ public class BuyCurrencyScript : MonoBehaviour, IEventListener {
       AnalyticsManager.Instance.EventBuyCurrencyViewed("coins");
       foreach (CCurrencyBuyCoins info in Gifts.getCURRENCY_BUY_COINSList()) {
         GameObject item = Instantiate(itemObj) as GameObject;
-        BuyCurrencyItemScript chest = item.GetComponent<BuyCurrencyItemScript>();
-        chest.Init(false, info.id, null);
-        chest.callbackObject = this.gameObject;
+        BuyCurrencyItemScript itemScript = item.GetComponent<BuyCurrencyItemScript>();
+        itemScript.Init(false, info.id, null);
+        itemScript.callbackObject = this.gameObject;
         if (buyCont != null) {
           buyCont.AddItem(item);
         }
@@ -194,9 +194,9 @@ public class BuyCurrencyScript : MonoBehaviour, IEventListener {
       foreach (CCurrencyBuyGems info in Gifts.getCURRENCY_BUY_GEMSList()) {
         string priceText = GetGemPrice(info.id);
         GameObject item = Instantiate(itemObj) as GameObject;
-        BuyCurrencyItemScript chest = item.GetComponent<BuyCurrencyItemScript>();
-        chest.Init(true, info.id, priceText);
-        chest.callbackObject = this.gameObject;
+        BuyCurrencyItemScript itemScript = item.GetComponent<BuyCurrencyItemScript>();
+        itemScript.Init(true, info.id, priceText);
+        itemScript.callbackObject = this.gameObject;
         if (buyCont != null) {
           buyCont.AddItem(item);
         }
@@ -431,11 +431,11 @@ public class BuyCurrencyScript : MonoBehaviour, IEventListener {
     existing.Add(info);
     MobilePrefs.Instance.IAPDataGoogle = existing;
     
-    foreach (CCurrencyBuyGems info2 in Gifts.getCURRENCY_BUY_GEMSList()) {
-      if (getGoogleName(info2).ToLower().Equals(transaction.productId.ToLower())) {
-        int amount = BuyCurrencyItemScript.GetGemsByType(info2.id);
+    foreach (CCurrencyBuyGems gemInfo in Gifts.getCURRENCY_BUY_GEMSList()) {
+      if (getGoogleName(gemInfo).ToLower().Equals(transaction.productId.ToLower())) {
+        int amount = BuyCurrencyItemScript.GetGemsByType(gemInfo.id);
         addGemsBought(amount);
-        gemsPurchasedDialog(info2.id, amount, "google");
+        gemsPurchasedDialog(gemInfo.id, amount, "google");
       }
     }
     ActionData actionData = new ActionData();
@@ -638,11 +638,11 @@ public class BuyCurrencyScript : MonoBehaviour, IEventListener {
     existing.Add(info);
     MobilePrefs.Instance.IAPDataAmazon = existing;
     
-    foreach (CCurrencyBuyGems info2 in Gifts.getCURRENCY_BUY_GEMSList()) {
-      if (getAmazonName(info2).ToLower().Equals(receipt.sku.ToLower())) {
-        int amount = BuyCurrencyItemScript.GetGemsByType(info2.id);
+    foreach (CCurrencyBuyGems gemInfo in Gifts.getCURRENCY_BUY_GEMSList()) {
+      if (getAmazonName(gemInfo).ToLower().Equals(receipt.sku.ToLower())) {
+        int amount = BuyCurrencyItemScript.GetGemsByType(gemInfo.id);
         addGemsBought(amount);
-        gemsPurchasedDialog(info2.id, amount, "amazon");
+        gemsPurchasedDialog(gemInfo.id, amount, "amazon");
       }
     }
     ActionData actionData = new ActionData();
@@ -784,11 +784,11 @@ public class BuyCurrencyScript : MonoBehaviour, IEventListener {
     existing.Add(info);
     MobilePrefs.Instance.IAPDataSamsung = existing;
     
-    foreach (CCurrencyBuyGems info2 in Gifts.getCURRENCY_BUY_GEMSList()) {
-      if (info2.samsung_name.ToLower().Equals(ticket.itemId.ToLower())) {
-        int amount = BuyCurrencyItemScript.GetGemsByType(info2.id);
+    foreach (CCurrencyBuyGems gemInfo in Gifts.getCURRENCY_BUY_GEMSList()) {
+      if (gemInfo.samsung_name.ToLower().Equals(ticket.itemId.ToLower())) {
+        int amount = BuyCurrencyItemScript.GetGemsByType(gemInfo.id);
         addGemsBought(amount);
-        gemsPurchasedDialog(info2.id, amount, "samsung");
+        gemsPurchasedDialog(gemInfo.id, amount, "samsung");
       }
     }
     ActionData actionData = new ActionData();
